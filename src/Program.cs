@@ -311,8 +311,8 @@ namespace EntityContrast
             return "";
         }
         /// <summary>
-        /// Expects "name: x\tsize: n\tmtime: date time" split by tabs; the time is rebuilt from the
-        /// colon pieces because the label and the clock both contain colons.
+        /// Expects "name: x\tsize: n\tmtime: date time" split by tabs; the time is rebuilt by joining
+        /// colon pieces 1 to 3 with ':' because the label and the clock both contain colons.
         /// </summary>
         public static FileInfoData Build(string input)
         {
@@ -330,7 +330,7 @@ namespace EntityContrast
                 name = parts[0].Split(':')[1].Trim();
                 size = long.Parse(parts[1].Split(':')[1]);
                 var timeInfos = parts[2].Split(':');
-                time = Convert.ToDateTime(timeInfos[1] + " " + timeInfos[2] + ":" + timeInfos[3] + ":" + timeInfos[4]);
+                time = Convert.ToDateTime(timeInfos[1] + ":" + timeInfos[2] + ":" + timeInfos[3]);
             }
             return new FileInfoData() { Name = name, Size = size, Mtime = time };
         }
