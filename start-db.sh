@@ -11,11 +11,11 @@ port=$(get Port); db=$(get Database); user=$(get Uid); pwd=$(get Pwd)
 dir=/tmp/entitycontrast-mariadb
 sock=$dir/mariadb.sock
 
-if ! command -v mariadbd >/dev/null && [ ! -x /usr/sbin/mariadbd ]; then
+export PATH="$PATH:/usr/sbin"
+if ! command -v mariadbd >/dev/null; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y mariadb-server
 fi
-export PATH="$PATH:/usr/sbin"
 ping() { mariadb-admin --protocol=tcp -h 127.0.0.1 -P "$port" ping >/dev/null 2>&1; }
 if ! ping; then
     if [ ! -d "$dir/data" ]; then
