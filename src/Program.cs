@@ -275,7 +275,6 @@ namespace EntityContrast
                 {
                     var nonContrasLlist = takeList.Where(x => execEntityNamesList.Contains(x.Name));
                     var result = nonContrasLlist.Select(x => $"name: {x.Name}\tsize: {x.Size}\tmtime: {x.Mtime?.ToString("yyyy-MM-dd HH:mm:ss.fffff")}");
-                    File.AppendAllLines(excepCephFilePath, result);
                     var nonContrasLlistSize = nonContrasLlist.Sum(x => x.Size) ;
                     nonContrastSize += nonContrasLlistSize;
                     var multipart = nonContrasLlist.Where(x => x.Name.Contains("_multipart")).Sum(x => x.Size);
@@ -290,10 +289,12 @@ namespace EntityContrast
                     double other = others == 0? 0: (others/1024.0 / 1024 / 1024);
                     LogHelper.WritterLog($"当前批次：(单位:G)差异文件大小：{nonContrasLlistSize / 1024.0 / 1024 / 1024}  分片文件大小：{multipartres2}   其他文件大小为：{other}", "console");
                     Console.WriteLine($"当前批次：(单位:G),差异文件大小：{nonContrasLlistSize / 1024.0 / 1024 / 1024}  分片文件大小：{multipartres2}   其他文件大小为：{other}");
+                    File.AppendAllLines(excepCephFilePath, result);
                 }
                 catch (Exception ex)
                 {
                     LogHelper.WritterLog("无法追加文本到文件。原因：" + ex.Message, "console");
+                    Console.WriteLine("无法追加文本到文件。原因：" + ex.Message);
                 }
             }
 

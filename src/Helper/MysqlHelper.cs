@@ -17,16 +17,16 @@ namespace EntityContrast.Helper
         private static object obj = new object();
 
         /// <summary>
-        /// Every instance shares one static connection, opened lazily on first use and kept open
-        /// until Dispose.
+        /// Every instance shares one static connection, opened lazily on first use and opened anew
+        /// when it is found closed, after Dispose or a dropped connection.
         /// </summary>
         public MySqlConnection GetConnection()
         {
-            if (mySqlConnection == null)
+            if (mySqlConnection == null || mySqlConnection.State != ConnectionState.Open)
             {
                 lock (obj)
                 {
-                    if (mySqlConnection == null)
+                    if (mySqlConnection == null || mySqlConnection.State != ConnectionState.Open)
                     {
                         mySqlConnection = new MySqlConnection(connStr);
                         mySqlConnection.Open();
@@ -54,7 +54,7 @@ namespace EntityContrast.Helper
             catch (Exception ex)
             {
                 LogHelper.WritterLog("执行sql：" + sql + "出错，信息：" + ex.Message, "error");
-                return string.Empty;
+                throw;
             }
         }
 
@@ -72,7 +72,7 @@ namespace EntityContrast.Helper
             catch (Exception ex)
             {
                 LogHelper.WritterLog("执行sql：" + sql + "出错，信息：" + ex.Message, "error");
-                return 0;
+                throw;
             }
         }
 
@@ -101,6 +101,7 @@ namespace EntityContrast.Helper
             catch (Exception ex)
             {
                 LogHelper.WritterLog("执行sql：" + sql + "出错，信息：" + ex.Message, "error");
+                throw;
             }
             return dt;
         }
@@ -126,8 +127,8 @@ namespace EntityContrast.Helper
         }
 
         /// <summary>
-        /// Closes the shared connection but leaves the reference in place, so GetConnection
-        /// afterwards returns the closed connection.
+        /// Closes the shared connection but leaves the reference in place; GetConnection opens a
+        /// new one afterwards.
         /// </summary>
         public static void Dispose()
         {

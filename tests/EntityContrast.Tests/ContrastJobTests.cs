@@ -104,5 +104,14 @@ namespace EntityContrast.Tests
             Assert.Single(Regex.Matches(output, "每次读取数据500完成"));
             HasTotals(output, "差异文件大小 单位（G）：501");
         }
+
+        [Fact]
+        public void QueriesAgainAfterTheSharedConnectionIsClosed()
+        {
+            new MysqlHelper().GetConnection();
+            MysqlHelper.Dispose();
+
+            Assert.Equal("1", new MysqlHelper().GetFolderPath("select 1", null));
+        }
     }
 }
