@@ -268,27 +268,27 @@ namespace EntityContrast
             var execEntityNames = new MysqlHelper().GetList<FileEntityId>(sql, parameters);
             // Except also removes duplicates, but the Where below re-filters takeList, so repeated
             // names are still each written and summed.
-            var execEntityNamesList = takeList.Select(x => x.Name).Except(execEntityNames.Select(x => x.fileEntity_id)).ToList();
-            if (execEntityNamesList.Count > 0)
+            var nonContrastNames = takeList.Select(x => x.Name).Except(execEntityNames.Select(x => x.fileEntity_id)).ToList();
+            if (nonContrastNames.Count > 0)
             {
                 try
                 {
-                    var nonContrasLlist = takeList.Where(x => execEntityNamesList.Contains(x.Name));
-                    var result = nonContrasLlist.Select(x => $"name: {x.Name}\tsize: {x.Size}\tmtime: {x.Mtime?.ToString("yyyy-MM-dd HH:mm:ss.fffff")}");
-                    var nonContrasLlistSize = nonContrasLlist.Sum(x => x.Size) ;
-                    nonContrastSize += nonContrasLlistSize;
-                    var multipart = nonContrasLlist.Where(x => x.Name.Contains("_multipart")).Sum(x => x.Size);
+                    var nonContrastList = takeList.Where(x => nonContrastNames.Contains(x.Name));
+                    var result = nonContrastList.Select(x => $"name: {x.Name}\tsize: {x.Size}\tmtime: {x.Mtime?.ToString("yyyy-MM-dd HH:mm:ss.fffff")}");
+                    var nonContrastListSize = nonContrastList.Sum(x => x.Size) ;
+                    nonContrastSize += nonContrastListSize;
+                    var multipart = nonContrastList.Where(x => x.Name.Contains("_multipart")).Sum(x => x.Size);
                     multipartres2Size += multipart;
                     // The zero check only keeps the output as a plain 0; dividing by 1024.0 would
                     // not fail on zero.
                     double multipartres2= multipart==0? 0: (multipart/1024.0 / 1024/ 1024) ;
                     // Everything not counted as multipart is "other", so the two parts always add
                     // up to the batch difference.
-                    var others = nonContrasLlistSize - multipart;
+                    var others = nonContrastListSize - multipart;
                     otherSize += others;
                     double other = others == 0? 0: (others/1024.0 / 1024 / 1024);
-                    LogHelper.WritterLog($"当前批次：(单位:G)差异文件大小：{nonContrasLlistSize / 1024.0 / 1024 / 1024}  分片文件大小：{multipartres2}   其他文件大小为：{other}", "console");
-                    Console.WriteLine($"当前批次：(单位:G),差异文件大小：{nonContrasLlistSize / 1024.0 / 1024 / 1024}  分片文件大小：{multipartres2}   其他文件大小为：{other}");
+                    LogHelper.WritterLog($"当前批次：(单位:G)差异文件大小：{nonContrastListSize / 1024.0 / 1024 / 1024}  分片文件大小：{multipartres2}   其他文件大小为：{other}", "console");
+                    Console.WriteLine($"当前批次：(单位:G),差异文件大小：{nonContrastListSize / 1024.0 / 1024 / 1024}  分片文件大小：{multipartres2}   其他文件大小为：{other}");
                     File.AppendAllLines(excepCephFilePath, result);
                 }
                 catch (Exception ex)

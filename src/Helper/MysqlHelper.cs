@@ -47,8 +47,8 @@ namespace EntityContrast.Helper
                     {
                         cmd.Parameters.AddRange(mySqlParameters.ToArray());
                     }
-                    var sacla = cmd.ExecuteScalar();
-                    return sacla == null ? string.Empty : sacla.ToString();
+                    var scalar = cmd.ExecuteScalar();
+                    return scalar == null ? string.Empty : scalar.ToString();
                 }
             }
             catch (Exception ex)
