@@ -46,7 +46,7 @@ namespace EntityContrast
         }
         public static List<DbFileEntity> ReadDbFileEntity()
         {
-            var exeDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            var exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var path = Path.Combine(exeDir, "tools", "dbfileentityInfo.txt");
             List<DbFileEntity> dbFileEntityInfos = new List<DbFileEntity>();
             using (StreamReader sr = new StreamReader(path))
@@ -76,7 +76,7 @@ namespace EntityContrast
         }
         public static List<string> ReadContainsCeph()
         {
-            var exeDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            var exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var path = Path.Combine(exeDir, "tools", "ContainsCeph.txt");
             List<string> dbFileEntityInfos = new List<string>();
             using (StreamReader sr = new StreamReader(path))
@@ -91,7 +91,7 @@ namespace EntityContrast
         }
         public static List<FileInfoData> AllCeph()
         {
-            var exeDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            var exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var path = Path.Combine(exeDir, "tools", "ceph.log");
             List<FileInfoData> cephFileInfos = new List<FileInfoData>();
             using (StreamReader sr = new StreamReader(path))
@@ -175,7 +175,7 @@ namespace EntityContrast
             var multipartCount = res2.Where(x => x.Name.Contains("_multipart")).Count();
             double multipartSize = res2.Where(x => x.Name.Contains("_multipart")).Sum(x => x.Size)/ 1024.0 / 1024 / 1024;
             double size2 = res2.Sum(x => x.Size) / 1024.0 / 1024 / 1024;
-            var exeDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            var exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var logpath = Path.Combine(exeDir, "tools", "ceph.log");
 
             List<FileInfoData> multipartList = new List<FileInfoData>();
@@ -206,7 +206,7 @@ namespace EntityContrast
         {
 
             Console.WriteLine($"处理中...");
-            var exeDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            var exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var cephFilepath = Path.Combine(exeDir, "tools", "ceph.log");//输入文件
             var excepCephFilePath = Path.Combine(exeDir, "tools", "excepCeph.txt");//输出文件
 

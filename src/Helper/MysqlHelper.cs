@@ -66,7 +66,7 @@ namespace EntityContrast.Helper
                 var conn = GetConnection();
                 using (MySqlCommand cmd = new MySqlCommand(sql, conn))
                 {
-                    return Convert.ToInt32(cmd.ExecuteNonQuery());
+                    return cmd.ExecuteNonQuery();
                 }
             }
             catch (Exception ex)
@@ -132,7 +132,7 @@ namespace EntityContrast.Helper
         /// </summary>
         public static void Dispose()
         {
-            if (mySqlConnection != null && mySqlConnection.State == System.Data.ConnectionState.Open)
+            if (mySqlConnection != null && mySqlConnection.State == ConnectionState.Open)
             {
                 mySqlConnection.Close();
             }
